@@ -16,6 +16,7 @@ public enum IxbeVioError
     InvalidPayload = 107
 }
 
+/// <summary>Failure outcome of package parsing / verification.</summary>
 public sealed class IxbeVioPackageException : Exception
 {
     public IxbeVioPackageException(IxbeVioError error, string message, Exception? innerException = null)

@@ -14,6 +14,8 @@ namespace IxbeVio.Core;
 /// <summary>
 /// Reads .ixbevio packages. The signature is verified against a caller-supplied
 /// trusted public key. Package metadata is exposed only after signature verification.
+/// A signature-valid package still fails to yield a payload until the matching unlock code is
+/// supplied; nothing touches the payload before then.
 /// </summary>
 public static class IxbeVioPackageReader
 {
@@ -21,6 +23,7 @@ public static class IxbeVioPackageReader
     /// Verifies the package signature and readability and returns its metadata.
     /// Does not check expiry.
     /// </summary>
+    /// <exception cref="IxbeVioPackageException">Outcome per <see cref="IxbeVioError"/>.</exception>
     public static IxbeVioPackageInfo VerifyAndInspect(byte[] package, ECDsa trustedPublicKey)
     {
         ArgumentNullException.ThrowIfNull(package);
@@ -28,6 +31,8 @@ public static class IxbeVioPackageReader
     }
 
     /// <summary>Verifies, checks expiry and decrypts the payload.</summary>
+    /// <remarks>Verify, check expiry, then <see cref="UnlockCode.TryNormalize"/> + <see cref="KeyDerivation"/> + AES-GCM decrypt + deserialize.</remarks>
+    /// <exception cref="IxbeVioPackageException">Outcome per <see cref="IxbeVioError"/>.</exception>
     public static IxbeVioPayload Open(byte[] package, string unlockCode, ECDsa trustedPublicKey, DateTimeOffset utcNow)
     {
         ArgumentNullException.ThrowIfNull(package);
@@ -76,6 +81,8 @@ public static class IxbeVioPackageReader
             throw new IxbeVioPackageException(IxbeVioError.InvalidCodeFormat, "Unlock code is malformed.");
         }
 
+        // Header (69 bytes) doubles as the GCM additional authenticated data, binding every
+        // cleartext field above the ciphertext to the ciphertext itself.
         // The whole 69-byte header is the associated data, as in the writer, so the tag also
         // covers salt, nonce, id and expiry.
         var header = package[..PackageLayout.HeaderSize];
@@ -102,6 +109,7 @@ public static class IxbeVioPackageReader
             catch (CryptographicException)
             {
                 // Authentication failed: wrong code or tampered ciphertext.
+                // Wrong code or tampered ciphertext are intentionally not distinguishable.
                 throw new IxbeVioPackageException(
                     IxbeVioError.WrongCode,
                     "Unlock code does not open this package.");
@@ -128,12 +136,19 @@ public static class IxbeVioPackageReader
         }
     }
 
+    /// <summary>
+    /// Structural + signature verification shared by both entry points. Output parameters are
+    /// only meaningful on success, so callers can read the ciphertext layout directly.
+    /// </summary>
     private static IxbeVioPackageInfo Verify(
         ReadOnlySpan<byte> package,
         ECDsa trustedPublicKey,
         out int iterations,
         out int ciphertextLength)
     {
+        // Structural checks (size, magic, and length-field consistency below) run before the
+        // public key is touched at all, so a malformed package is rejected without ever incurring
+        // an ECDSA verify.
         // The size bounds run from 150 to 1,049,749 bytes, so an oversized file is rejected before
         // any hashing.
         if (package.Length < PackageLayout.MinPackageSize || package.Length > PackageLayout.MaxPackageSize)
@@ -150,6 +165,7 @@ public static class IxbeVioPackageReader
             throw new IxbeVioPackageException(IxbeVioError.UnsupportedVersion, "Package format version is not supported.");
         }
 
+        // Length fields are attacker controlled, so the total is checked before any slicing.
         // declaredLength is widened to long before adding, so a value near uint.MaxValue cannot
         // wrap around and match the real size. For example, a 160-byte file must declare 160 - 69
         // - 16 - 64 = 11.

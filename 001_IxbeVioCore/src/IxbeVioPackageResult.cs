@@ -3,6 +3,7 @@ namespace IxbeVio.Core;
 /// <summary>
 /// Output of <see cref="IxbeVioPackageWriter.Create"/>. The unlock code is returned exactly
 /// once, here; it is not recoverable from the package bytes afterwards.
+/// Returned by Create, and its constructor is internal, so only the writer produces one.
 /// </summary>
 public sealed class IxbeVioPackageResult
 {
@@ -16,9 +17,15 @@ public sealed class IxbeVioPackageResult
     /// <summary>The complete <c>.ixbevio</c> file content, ready to write to disk as-is (already signed; nothing more to add).</summary>
     public byte[] PackageBytes { get; }
 
-    /// <summary>The <see cref="Core.UnlockCode"/>-formatted code. Shown to the operator once; never stored anywhere by this library and never derivable from <see cref="PackageBytes"/> afterwards.</summary>
+    /// <summary>Unlock code to hand to the user, formatted like "XXXX-XXXX-XXXX";
+    /// empty for a package without unlock code.</summary>
+    /// <remarks>Shown to the operator once; never stored anywhere by this library and never derivable from <see cref="PackageBytes"/> afterwards.</remarks>
     public string UnlockCode { get; }
 
-    /// <summary>Package id and absolute UTC expiry of the package.</summary>
+    /// <summary>
+    /// Built from the same values written into the header, so it matches what VerifyAndInspect
+    /// returns for PackageBytes.
+    /// </summary>
+    /// <remarks>Package id and absolute UTC expiry of the package.</remarks>
     public IxbeVioPackageInfo Info { get; }
 }

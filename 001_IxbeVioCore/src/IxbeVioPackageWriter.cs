@@ -11,72 +11,17 @@ using System.Security.Cryptography;
 namespace IxbeVio.Core;
 
 /// <summary>
-/// Caller-chosen creation parameters (spec §4).
-/// </summary>
-public sealed class IxbeVioPackageOptions
-{
-    /// <summary>Default lifetime: 72 hours.</summary>
-    public static readonly TimeSpan DefaultValidity = TimeSpan.FromHours(72);
-
-    /// <summary>Shortest lifetime the tool allows.</summary>
-    public static readonly TimeSpan MinValidity = TimeSpan.FromMinutes(1);
-
-    /// <summary>Longest lifetime the tool allows.</summary>
-    public static readonly TimeSpan MaxValidity = TimeSpan.FromDays(30);
-
-    /// <summary>How long the package stays valid. The header stores only the
-    /// whole-second expiry, so sub-second parts are dropped.</summary>
-    public TimeSpan Validity { get; init; } = DefaultValidity;
-
-    /// <summary>PBKDF2-HMAC-SHA256 iterations. Written to the package header,
-    /// so reading needs no matching setting.</summary>
-    public int Pbkdf2Iterations { get; init; } = KeyDerivation.DefaultIterations;
-
-    /// <summary>
-    /// Package without an unlock code (spec: режим QR-пакета без кода
-    /// подключения). The key is derived from fixed key material,
-    /// so reading needs no code; such a package must carry no djoin blob.
-    /// </summary>
-    public bool WithoutUnlockCode { get; init; }
-
-    /// <summary>
-    /// Clock for the expiry timestamp.
-    /// </summary>
-    public TimeProvider TimeProvider { get; init; } = TimeProvider.System;
-}
-
-/// <summary>
-/// Returned by Create, and its constructor is internal, so only the writer produces one.
-/// </summary>
-public sealed class IxbeVioPackageResult
-{
-    internal IxbeVioPackageResult(byte[] packageBytes, string unlockCode, IxbeVioPackageInfo info)
-    {
-        PackageBytes = packageBytes;
-        UnlockCode = unlockCode;
-        Info = info;
-    }
-
-    /// <summary>The finished .ixbevio file content.</summary>
-    public byte[] PackageBytes { get; }
-
-    /// <summary>Unlock code to hand to the user, formatted like "XXXX-XXXX-XXXX";
-    /// empty for a package without unlock code.</summary>
-    public string UnlockCode { get; }
-
-    /// <summary>
-    /// Built from the same values written into the header, so it matches what VerifyAndInspect
-    /// returns for PackageBytes.
-    /// </summary>
-    public IxbeVioPackageInfo Info { get; }
-}
-
-/// <summary>
 /// Creates .ixbevio packages. <paramref name="signingKey"/> must be the P-256
 /// private key that matches the reader's trusted public key.
+/// Packaging side of the format. Key custody is the caller's job:
+/// this class only checks a P-256 signing key and signs, it never persists, generates, or
+/// logs one, and the key material it derives is zeroed before returning.
 /// </summary>
 public static class IxbeVioPackageWriter
 {
+    /// <summary>Packages <paramref name="payload"/> with a freshly generated <see cref="UnlockCode"/> (none with <see cref="IxbeVioPackageOptions.WithoutUnlockCode"/>) and package id, signed with <paramref name="signingKey"/> (P-256, else <see cref="ArgumentException"/>); expiry and PBKDF2 cost come from <paramref name="options"/> (see <see cref="IxbeVioPackageOptions"/> for defaults and bounds).</summary>
+    /// <exception cref="ArgumentOutOfRangeException"><paramref name="options"/> validity/iteration count is out of range.</exception>
+    /// <exception cref="ArgumentException">A package without unlock code would carry a djoin blob.</exception>
     public static IxbeVioPackageResult Create(
         IxbeVioPayload payload,
         ECDsa signingKey,

@@ -11,6 +11,9 @@ namespace IxbeVio.Core;
 /// Decrypted payload. Designed to be consumed in IxbeVio.exe memory only —
 /// never log it or persist it outside a protected location.
 /// The blob is zeroed on <see cref="Dispose"/>.
+/// Provisioning data carried inside an encrypted package. A disposable,
+/// non-cryptographic value the caller fully owns, including wiping <see cref="DjoinBlob"/> on
+/// <see cref="Dispose"/>.
 /// </summary>
 public sealed class IxbeVioPayload : IDisposable
 {
@@ -27,6 +30,9 @@ public sealed class IxbeVioPayload : IDisposable
     {
     }
 
+    /// <summary><paramref name="djoinBlob"/> is copied, so callers stay free to zero their own buffer afterwards.</summary>
+    /// <exception cref="ArgumentNullException"><paramref name="dnsServers"/> is null.</exception>
+    /// <exception cref="ArgumentException">Any field fails <see cref="PayloadValidation"/>, or the DNS list is duplicated or out of the 1..4 range.</exception>
     public IxbeVioPayload(
         string computerName,
         string domain,
@@ -78,6 +84,7 @@ public sealed class IxbeVioPayload : IDisposable
     /// <summary>Empty when <see cref="HasDjoinBlob"/> is false.</summary>
     public ReadOnlyMemory<byte> DjoinBlob => _djoinBlob;
 
+    /// <summary>Zeroes this payload's in-memory copy of <see cref="DjoinBlob"/>.</summary>
     public void Dispose() => System.Security.Cryptography.CryptographicOperations.ZeroMemory(_djoinBlob);
 
     private static void ThrowIfInvalid(string? problem, string paramName)

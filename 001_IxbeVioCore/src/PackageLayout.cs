@@ -9,6 +9,19 @@ namespace IxbeVio.Core;
 /// <summary>
 /// Byte layout of the .ixbevio container. All multi-byte integers are big-endian.
 /// The first <see cref="HeaderSize"/> bytes are bound as AAD into the GCM tag.
+///
+///   [0..7)    magic "TDOMAIN"
+///   [7]       format version                   (1; 2 = without unlock code)
+///   [8]       KDF id : 1 = PBKDF2-HMAC-SHA256
+///   [9..13)   PBKDF2 iterations (big endian)
+///   [13..29)  PBKDF2 salt            16 bytes
+///   [29..41)  AES-GCM nonce          12 bytes
+///   [41..57)  package id             16 bytes   (= content of System.Guid, big endian)
+///   [57..65)  expiry, Unix seconds   int64 big endian
+///   [65..69)  ciphertext length      uint32 big endian
+///   [69..69+n) ciphertext            n = plaintext length (no padding, stream cipher mode)
+///   +16       GCM authentication tag
+///   +64       ECDSA P-256 signature over everything before it (header + ciphertext + tag)
 /// </summary>
 internal static class PackageLayout
 {
@@ -39,20 +52,25 @@ internal static class PackageLayout
     public const int CiphertextLengthOffset = 65;
     public const int HeaderSize = 69;
 
-    public const int KeySize = 32;
-    public const int TagSize = 16;
+    public const int KeySize = 32;      // AES-256
+    public const int TagSize = 16;      // GCM tag
     /// <summary>
     /// A 32-byte key selects AES-256. The 64-byte signature is two 32-byte P-256 values in IEEE
     /// P1363 form, so the smallest package is 69 + 1 + 16 + 64 = 150 bytes.
     /// </summary>
-    public const int SignatureSize = 64;
+    public const int SignatureSize = 64; // ECDSA P-256, IEEE P1363 (R || S)
 
     /// <summary>Max size of the domain join blob.</summary>
+    /// <remarks>
+    /// Largest accepted djoin blob (1 MB). Bounds the memory a package header can make the
+    /// verifier allocate.
+    /// </remarks>
     public const int MaxDjoinBlobSize = 1024 * 1024;
 
     /// <summary>
     /// Upper bound for a plaintext payload: the largest blob plus room for the other fields.
     /// </summary>
+    /// <remarks>Serialized payload cap: blob plus the small framed fields around it.</remarks>
     public const int MaxPlaintextSize = MaxDjoinBlobSize + 1024;
 
     /// <summary>Smallest possible package: a one-byte ciphertext.</summary>

@@ -14,6 +14,17 @@ namespace IxbeVio.Core;
 /// <summary>
 /// Plaintext payload serialization (the AES-GCM body). Builds directly into
 /// one exactly-sized buffer.
+/// Serialization of <see cref="IxbeVioPayload"/> for the (encrypted) package content:
+///
+///   [0]            computer name length    1..15 (bytes; the name is plain ASCII)
+///   [...]          computer name
+///   [0]            domain length           1..255
+///   [...]          domain                  ASCII
+///   [0]            DNS server count        1..4
+///   for each DNS:  [0] address length      4 (IPv4) or 16 (IPv6)
+///                  [...] raw address bytes
+///   [0..4)         djoin blob length       uint32 big endian, 0..MaxDjoinBlobSize
+///   [...]          djoin blob
 /// </summary>
 internal static class PayloadSerializer
 {
@@ -102,6 +113,8 @@ internal static class PayloadSerializer
         // The constructor re-runs field validation and copies the blob out of the span. An
         // ArgumentException from a bad name, server or duplicate becomes InvalidPayload, with the
         // original kept as the inner exception.
+        // The constructor revalidates every field (name, domain, DNS, blob length), so a
+        // package that passed authentication but carries bad content-level values is still rejected.
         try
         {
             return new IxbeVioPayload(computerName, domain, dnsServers, blob);

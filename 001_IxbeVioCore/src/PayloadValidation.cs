@@ -13,11 +13,16 @@ namespace IxbeVio.Core;
 /// Field validation shared by writer (fail fast) and reader (after decrypt).
 /// Strings are ASCII labels only (Cyrillic and other scripts are rejected).
 /// Returns a human-readable problem or null when valid.
+/// Content checks for package payload fields. Each method returns <c>null</c> when the
+/// value is valid, or a human readable problem description when it is not.
+/// Functional tests may use these to validate generated test inputs.
 /// </summary>
 public static class PayloadValidation
 {
+    /// <summary>NetBIOS label limit; the name must also pass the DNS LDH label rules below.</summary>
     public const int MaxComputerNameLength = 15;
     public const int MaxDomainLength = 255;
+    /// <summary>Largest number of DNS servers a payload may carry.</summary>
     public const int MaxDnsServers = 4;
 
     public static string? CheckComputerName(string? name)
@@ -75,6 +80,11 @@ public static class PayloadValidation
         return null;
     }
 
+    /// <summary>
+    /// Validates a DNS server address: unicast only (no IPv4 "this host" network, loopback,
+    /// link-local, multicast or reserved/broadcast; no IPv4-mapped, multicast, link-local,
+    /// unspecified or loopback IPv6).
+    /// </summary>
     public static string? CheckDnsServer(IPAddress? address)
     {
         if (address is null)
@@ -114,6 +124,7 @@ public static class PayloadValidation
         return length > PackageLayout.MaxDjoinBlobSize ? "Djoin blob is too large." : null;
     }
 
+    /// <summary>ASCII letters, digits and '-'; may not start or end with '-'.</summary>
     private static bool IsLabel(string s)
     {
         // First and last characters are tested before the loop, so "-a" and "a-" fail while "a-b"

@@ -8,10 +8,17 @@ namespace IxbeVio.Core;
 
 /// <summary>
 /// Helpers around 256-bit ECDSA signing keys.
+/// Key import helpers shared by <see cref="IxbeVioPackageWriter"/> and
+/// <see cref="IxbeVioPackageReader"/>. Both reject keys that are not 256-bit ECDSA keys.
 /// </summary>
 public static class SigningKeys
 {
     /// <summary>Imports a DER P-256 public key (SubjectPublicKeyInfo).</summary>
+    /// <remarks>
+    /// Import a public key (SubjectPublicKeyInfo DER, as held in a PEM "PUBLIC KEY").
+    /// </remarks>
+    /// <exception cref="ArgumentException">The key is not P-256.</exception>
+    /// <exception cref="CryptographicException">The bytes are not a valid public key.</exception>
     public static ECDsa ImportPublicKey(byte[] subjectPublicKeyInfo)
     {
         ArgumentNullException.ThrowIfNull(subjectPublicKeyInfo);
@@ -43,6 +50,7 @@ public static class SigningKeys
         }
     }
 
+    /// <exception cref="ArgumentException">The key is not P-256.</exception>
     internal static void EnsureP256(ECDsa key, string paramName)
     {
         ArgumentNullException.ThrowIfNull(key, paramName);

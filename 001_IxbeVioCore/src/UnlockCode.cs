@@ -15,22 +15,37 @@ namespace IxbeVio.Core;
 /// A code is <i>displayed</i> in groups of four (<see cref="UnlockCode.GroupSize"/>),
 /// but input accepts either that or a bare 12-character string;
 /// see <see cref="Format(string)"/> and <see cref="TryNormalize(string?, out string?)"/>.
+/// Unlock code generation, parsing and display formatting.
 /// </summary>
+/// <remarks>
+/// The code is the ONLY secret behind a package: anyone holding both the package file and its
+/// code can decrypt it. It is never stored in the package or on disk.
+/// </remarks>
 public static class UnlockCode
 {
+    /// <summary>Code length in characters, excluding separators.</summary>
     public const int Length = 12;
 
     /// <summary>Number of characters between dashes in a displayed code.</summary>
+    /// <remarks>Characters per display group.</remarks>
     public const int GroupSize = 4;
     /// <summary>
     /// There are 32 characters, so each random character adds 5 bits and a code carries 60 bits.
+    /// Normalized code alphabet (ASCII uppercase only).
     /// </summary>
+    /// <remarks>
+    /// 32 symbols (A-Z without I and O, digits 2-9), so 12 characters give 32^12 = 2^60 combinations
+    /// (60 bits of entropy).
+    /// </remarks>
     public const string Alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
     // Accepted separators: spaces and dashes between any characters.
     // Cap the raw input length.
+    /// <remarks>Comfortably above the longest valid input (12 code chars plus separators). Keeps
+    /// <see cref="TryNormalize"/>'s stack buffer small and bounds the loop over arbitrarily long input.</remarks>
     private const int MaxInputLength = 64;
 
     /// <summary>Generates a new random code, formatted like "XXXX-XXXX-XXXX".</summary>
+    /// <remarks>Cryptographically random code in the display format (e.g. "K7HF-3DPM-9QXR").</remarks>
     public static string Generate() => Format(GenerateNormalized());
 
     /// <summary>Generates a random normalized (unformatted) code.</summary>
@@ -50,6 +65,9 @@ public static class UnlockCode
     /// grouped form ("XXXX-XXXX-XXXX") and a bare 12-character string.
     /// Dashes and spaces are separators.
     /// Returns false for any character outside the unambiguous alphabet.
+    /// Normalizes user supplied code text: removes spaces and hyphens, uppercases.
+    /// Returns false when the result is not exactly <see cref="Length"/> characters
+    /// from <see cref="Alphabet"/>, or the input itself exceeds <see cref="MaxInputLength"/>.
     /// </summary>
     public static bool TryNormalize(string? input, [NotNullWhen(true)] out string? normalized)
     {
@@ -95,6 +113,7 @@ public static class UnlockCode
     /// <summary>
     /// Formats a normalized code with a dash every <see cref="GroupSize"/>
     /// characters (spec §16: XXXX-XXXX-XXXX). Used for <i>display</i>.
+    /// Inserts hyphens between groups of <see cref="GroupSize"/>; no separator at either end.
     /// </summary>
     internal static string Format(string normalized)
     {
