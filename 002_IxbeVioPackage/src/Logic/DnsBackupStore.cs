@@ -17,6 +17,7 @@ namespace IxbeVio.Package.Logic;
 /// pending file is what gets the user's old DNS back.
 /// Writing it is the one step that may not fail quietly: without it nothing
 /// is changed at all.
+/// Atomic persistence of what the machine came with — the basis of a real rollback.
 /// </summary>
 public sealed class DnsBackupStore
 {
@@ -42,6 +43,8 @@ public sealed class DnsBackupStore
     /// overwrites it.</summary>
     public void SavePending(DnsSnapshot snapshot)
     {
+        // A backup that silently fails to persist also fails the promise that
+        // partial state can be put back; the orchestrator must learn about it.
         try
         {
             string? directory = Path.GetDirectoryName(_pendingPath);
@@ -68,6 +71,9 @@ public sealed class DnsBackupStore
     /// file is unreadable — a recovery that throws is no recovery.</summary>
     public DnsSnapshot? LoadPending()
     {
+        // A backup that cannot be read is reported as "nothing to restore"; a
+        // corrupt file is treated the same on purpose (never act on state that
+        // fails to load).
         try
         {
             if (!File.Exists(_pendingPath)) return null;
@@ -88,6 +94,8 @@ public sealed class DnsBackupStore
     /// </summary>
     public void ClearPending()
     {
+        // Best effort by design: a join that succeeded must never be reported as
+        // failed because its leftover backup could not be deleted afterwards.
         // File.Delete does not throw for a missing file, so calling this with nothing pending does
         // nothing.
         try { File.Delete(_pendingPath); }
@@ -96,6 +104,8 @@ public sealed class DnsBackupStore
 
     public void Complete()
     {
+        // Same rationale as ClearPending: the work is done, archival of the
+        // backup is cosmetic and must not fail the run.
         try
         {
             // Moving rather than deleting keeps the snapshot as a receipt and makes HasPending

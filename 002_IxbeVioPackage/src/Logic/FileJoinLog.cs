@@ -4,6 +4,8 @@
  * before anything is formatted. Rollover, directory creation and the append happen under one lock,
  * and I/O or access errors are swallowed.
  */
+using System.Globalization;
+using System.IO;
 using System.Text;
 
 namespace IxbeVio.Package.Logic;
@@ -15,12 +17,19 @@ namespace IxbeVio.Package.Logic;
 /// time — only TD-1xx codes, a rollover past <see cref="MaxBytes"/>, and never
 /// failing a join over an I/O error — and must be testable without running a
 /// join.
+/// Plain-UTF-8 append-only log. Never creates temp files.
+/// Rotates once the file passes 1 MiB: join.log is renamed to join.log.1 (replaced if present).
 /// </summary>
+/// <remarks>
+/// I/O failures are swallowed on purpose: logging is diagnostic, and a locked log file must never
+/// fail or abort an enrollment.
+/// </remarks>
 public sealed class FileJoinLog : IJoinLog
 {
-    /// <summary>
+    /// <summary>Size at which the log is rotated.</summary>
+    /// <remarks>
     /// 1 MiB, that is 1,048,576 bytes.
-    /// </summary>
+    /// </remarks>
     public const long MaxBytes = 1 * 1024 * 1024;
 
     private readonly string _path;
@@ -40,7 +49,7 @@ public sealed class FileJoinLog : IJoinLog
             throw new ArgumentException("Only TD-1xx codes may be logged.", nameof(errorCode));
 
         var sb = new StringBuilder();
-        sb.Append(_time.GetUtcNow().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
+        sb.Append(_time.GetUtcNow().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));
         sb.Append(' ').Append(step);
         if (errorCode != null) sb.Append(' ').Append(errorCode);
         if (packageId is { } id) sb.Append(" pachet=").Append(id.ToString("D"));
@@ -66,9 +75,10 @@ public sealed class FileJoinLog : IJoinLog
         }
     }
 
-    /// <summary>
+    /// <summary>True if <paramref name="code"/> is a TD-1xx client code.</summary>
+    /// <remarks>
     /// "TD-101" passes; "TD-1a1", "TD-200" and the seven-character "TD-1001" fail.
-    /// </summary>
+    /// </remarks>
     internal static bool IsErrorCode(string code) =>
         code.Length == 6 && code.StartsWith("TD-1", StringComparison.Ordinal)
         && char.IsAsciiDigit(code[4]) && char.IsAsciiDigit(code[5]);

@@ -29,18 +29,28 @@ public sealed record AccountCheckResult(
 public sealed record SecureStringPrompt(System.Security.SecureString Value);
 
 /// <summary>How a join attempt ended, and whether the original DNS is back.</summary>
+/// <remarks>The outcome of <see cref="JoinWorkflow.Apply"/>.</remarks>
+/// <param name="Succeeded">True only when djoin.exe exited 0 or the online join returned 0.</param>
+/// <param name="Error">The client error when <paramref name="Succeeded"/> is false; otherwise the
+/// non-blocking warning from marking the package used or setting the logon screen, or null on a clean success.</param>
+/// <param name="DnsRestored">True when the computer's DNS was put back to its pre-join state.</param>
 public sealed record ApplyResult(bool Succeeded, ClientError? Error, bool DnsRestored);
 
 /// <summary>
 /// Applies a verified package: saves the machine's DNS, points it at the
 /// domain, checks the account, joins, and puts the original DNS back if any
 /// step fails.
+/// The apply sequence, with every side effect behind a seam:
+/// save DNS -> set DNS -> find a DC (5 tries, 2s) -> verify the account -> write work file -> run djoin.exe ->
+/// destroy work file (or join online) -> mark used -> logon screen. On any failure after DNS was changed, DNS is restored from
+/// the in-memory snapshot and the persisted one is cleared.
 /// </summary>
 public sealed class JoinWorkflow
 {
-    /// <summary>
+    /// <summary>The fixed number of DC probe attempts.</summary>
+    /// <remarks>
     /// With the 2-second delay, five attempts wait at most four times, 8 seconds plus probe time.
-    /// </summary>
+    /// </remarks>
     public const int DomainControllerAttempts = 5;
 
     /// <summary>ERROR_DS_MACHINE_ACCOUNT_QUOTA_EXCEEDED — the account has
@@ -49,6 +59,7 @@ public sealed class JoinWorkflow
     /// generic online-join failure.</summary>
     public const int MachineAccountQuotaExceeded = 8557;
 
+    /// <summary>Seconds waited between DC probe attempts.</summary>
     public static readonly TimeSpan DomainControllerRetryDelay = TimeSpan.FromSeconds(2);
 
     private readonly IDnsConfigurator _dns;
@@ -72,6 +83,7 @@ public sealed class JoinWorkflow
     private readonly ILogonScreen? _logonScreen;
     private readonly IOnlineJoiner? _onlineJoiner;
 
+    /// <param name="sleep">Wait between DC probe attempts; defaults to <see cref="Thread.Sleep(TimeSpan)"/>.</param>
     public JoinWorkflow(
         IDnsConfigurator dns,
         IDomainControllerProbe probe,
@@ -100,6 +112,7 @@ public sealed class JoinWorkflow
 
     /// <summary>Applies a verified package. Every failure after the DNS has
     /// been saved restores it before returning.</summary>
+    /// <remarks>Joins the computer to the domain described by <paramref name="payload"/>.</remarks>
     public ApplyResult Apply(
         IxbeVioPayload payload, Guid packageId,
         IProgress<ApplyStage>? progress = null,
@@ -215,6 +228,7 @@ public sealed class JoinWorkflow
         }
         catch (Exception)
         {
+            // A failure is classified by the step that was running when it happened.
             // Also catches exceptions from OfflineJoin and OnlineJoin, whose ref argument has
             // already advanced failure to their own step.
             return Fail(failure ?? ClientError.Unexpected, original, packageId, progress);
@@ -226,6 +240,8 @@ public sealed class JoinWorkflow
         // stays set.
         _backup.Complete();
 
+        // The join itself succeeded: a failed checkpoint is a warning on the result (and in the
+        // log), never a rollback and never a hidden "joined, package not used" state.
         // Holds the first post-join problem; ??= below keeps the earliest, and the result still
         // reports success.
         ClientError? markFailure = null;
@@ -275,6 +291,10 @@ public sealed class JoinWorkflow
     /// <summary>Puts back the DNS a previous run saved but never cleared.
     /// Null when there was nothing to recover; false when a pending file
     /// exists but could not be read or restored.</summary>
+    /// <remarks>
+    /// Restores DNS left changed by a process that died mid-join.
+    /// Returns null when no pending snapshot exists.
+    /// </remarks>
     public bool? RecoverInterruptedRun()
     {
         // LoadPending returns null both when there is no file and when it is unreadable;
@@ -282,6 +302,7 @@ public sealed class JoinWorkflow
         DnsSnapshot? snapshot = _backup.LoadPending();
         if (snapshot is null)
         {
+            // A pending file that cannot be read is not evidence that DNS was restored.
             if (_backup.HasPending)
             {
                 _log.Write(JoinStep.DnsRestored, null, ErrorCodes.Display(ClientError.DnsRestoreFailed));
@@ -371,6 +392,7 @@ public sealed class JoinWorkflow
         }
         finally
         {
+            // The work file is destroyed on success and failure alike.
             DestroyWorkFile(workFile, packageId);
         }
 
@@ -406,6 +428,9 @@ public sealed class JoinWorkflow
             : ClientError.OnlineJoinFailed;
     }
 
+    /// <summary>Probes the DC up to <see cref="DomainControllerAttempts"/> times with a delay between.</summary>
+    /// <remarks>Probe exceptions are treated as a failed attempt: a thrown probe must never
+    /// skip the configured retries and the DNS restore that follows no-DC.</remarks>
     private bool FindDomainController(string domain)
     {
         for (int attempt = 1; attempt <= DomainControllerAttempts; attempt++)

@@ -1,22 +1,8 @@
+using System.IO;
 using System.Security.Cryptography;
 using IxbeVio.Core;
 
 namespace IxbeVio.Package.Logic;
-
-/// <summary>A verified, non-expired, not-yet-used envelope still awaiting its unlock code.</summary>
-public sealed class InspectedPackage
-{
-    internal InspectedPackage(byte[] bytes, IxbeVioPackageInfo info)
-    {
-        Bytes = bytes;
-        Info = info;
-    }
-
-    internal byte[] Bytes { get; }
-
-    /// <summary>The verified envelope metadata.</summary>
-    public IxbeVioPackageInfo Info { get; }
-}
 
 /// <summary>
 /// Two-phase package opening on top of <see cref="IxbeVioPackageReader"/>:
@@ -116,7 +102,7 @@ public sealed class PackageOpener
 
     /// <summary>
     /// Opens the payload with the unlock code. A wrong code bumps the rate limiter: TD-106
-    /// until the lock, then TD-109. A locked limiter short-circuits to TD-109 before the code
+    /// until the lock, then TD-122. A locked limiter short-circuits to TD-122 before the code
     /// is tried; success resets the counter.
     /// </summary>
     public IxbeVioPayload Unlock(InspectedPackage package, string unlockCode)
@@ -134,7 +120,7 @@ public sealed class PackageOpener
         {
             payload = IxbeVioPackageReader.Open(package.Bytes, unlockCode, _trustedKey, _time.GetUtcNow());
         }
-        catch (IxbeVioPackageException exception) when (exception.Error == IxbeVioError.BadUnlockCode)
+        catch (IxbeVioPackageException exception) when (exception.Error == IxbeVioError.WrongCode)
         {
             var locked = _limiter.RecordFailure();
             _log.Write(
