@@ -17,8 +17,8 @@ namespace IxbeVio.Package;
 public partial class App : Application
 {
     private const string MutexName = "Global\\JalteVel.IxbeVio.Client";
-    private Mutex _singleInstance;
-    private AppServices _services;
+    private Mutex? _singleInstance;
+    private AppServices? _services;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -49,7 +49,7 @@ public partial class App : Application
         DispatcherUnhandledException += (_, args) =>
         {
             // _services can still be null here if the exception comes before Create has finished.
-            _services?.Log.Write(JoinStep.Failed, detail: ErrorCodes.Display(ClientError.Unexpected));
+            _services?.Log.Write(JoinStep.Failed, errorCode: ErrorCodes.Display(ClientError.Unexpected));
             MessageBox.Show(
                 texts.Message(ClientError.Unexpected) + System.Environment.NewLine +
                 texts.ErrorCodeLabel(ErrorCodes.Display(ClientError.Unexpected)),

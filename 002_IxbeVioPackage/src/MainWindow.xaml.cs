@@ -23,7 +23,7 @@ internal partial class MainWindow : Window
     private readonly AppServices _services;
     private Texts _texts;
     private int _step;
-    private IxbeVioPayload _openPayload;
+    private IxbeVioPayload? _openPayload;
 
     public MainWindow(AppServices services, Texts texts)
     {
@@ -85,13 +85,13 @@ internal partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Toggles Lv to En and any other language to Lv; the new Texts replaces the old one, so
+    /// Toggles Romanian to English and any other language to Romanian; the new Texts replaces the old one, so
     /// screens created later also read it.
     /// </summary>
     private void OnLanguageClick(object sender, RoutedEventArgs e)
     {
         // One switch, everywhere: the open screen is told again. BLO.
-        _texts = new Texts(_texts.Language == UiLanguage.Lv ? UiLanguage.En : UiLanguage.Lv);
+        _texts = new Texts(_texts.Language == UiLanguage.Romanian ? UiLanguage.English : UiLanguage.Romanian);
         // About text is composed in C#, not bound; reopening it re-reads _texts. BLO.
         ApplyTexts();
     }

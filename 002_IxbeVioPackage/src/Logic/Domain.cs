@@ -83,6 +83,7 @@ public enum JoinStep
     DnsRestored,
     JoinSucceeded,
     JoinFailed,
+    Failed,
     RestartRequested,
 }
 

@@ -38,6 +38,7 @@ public sealed class Texts
     public string Back => T("Înapoi", "Back");
     public string Close => T("Închide", "Close");
     public string TryAgain => T("Încearcă din nou", "Try again");
+    public string Cancel => T("Anulează", "Cancel");
 
     public string ErrorCodeLabel(string code) =>
         T($"Cod de eroare: {code}", $"Error code: {code}");
@@ -45,7 +46,7 @@ public sealed class Texts
         T("Spune acest cod tehnicianului DradeLor iT.", "Give this code to your DradeLor iT technician.");
 
     public string About => T("Despre aplicație", "About this app");
-    public string AboutText(string version, string keyFingerprint) =>
+    public string AboutText(string version, string? keyFingerprint) =>
         T($"IxbeVio · DradeLor iT® {version}\nAmprenta cheii DradeLor iT de verificare (SHA-256):\n{keyFingerprint ?? "lipsește"}\n\nJurnal: %ProgramData%\\DradeLor iT\\IxbeVio\\join.log",
           $"IxbeVio · DradeLor iT® {version}\nDradeLor iT verification key fingerprint (SHA-256):\n{keyFingerprint ?? "missing"}\n\nLog: %ProgramData%\\DradeLor iT\\IxbeVio\\join.log");
 
@@ -128,6 +129,30 @@ public sealed class Texts
     public string ConfirmDnsServers(System.Collections.Generic.IEnumerable<string> servers) =>
         T("Servere DNS: " + string.Join(", ", servers),
           "DNS servers: " + string.Join(", ", servers));
+
+    public string AccountTitle => T("Contul tău de domeniu", "Your domain account");
+    public string AccountLabel => T("Numele contului (de exemplu ion.popescu):", "Account name (for example john.smith):");
+    public string PasswordLabel => T("Parola:", "Password:");
+    public string AccountNote => T(
+        "Contul și parola sunt verificate la domeniu și nu sunt salvate nicăieri. După repornire te conectezi cu acest cont.",
+        "The account and password are checked with the domain and are not saved anywhere. After restart you sign in with this account.");
+    public string AccountInvalidName => T(
+        "Numele contului are cel mult 20 de caractere și nu poate conține \" / \\ [ ] : ; | = , + * ? < > @.",
+        "The account name has at most 20 characters and cannot contain \" / \\ [ ] : ; | = , + * ? < > @.");
+
+    // ------------------------------------------------------- new password
+
+    public string NewPasswordTitle => T("Alege o parolă nouă", "Choose a new password");
+    public string NewPasswordIntro => T(
+        "Domeniul cere ca parola contului să fie schimbată înainte de prima conectare.",
+        "The domain requires the account's password to be changed before the first sign-in.");
+    public string NewPasswordLabel => T("Parola nouă:", "New password:");
+    public string NewPasswordAgainLabel => T("Scrie din nou parola nouă:", "Type the new password again:");
+    public string NewPasswordMismatch => T("Cele două parole nu sunt la fel.", "The two passwords do not match.");
+    public string NewPasswordRules => T(
+        "Parola trebuie să respecte regulile firmei: de obicei cel puțin 8 caractere, cu litere mari, litere mici și cifre.",
+        "The password must meet company rules: usually at least 8 characters, with upper-case letters, lower-case letters and digits.");
+    public string ChangePassword => T("Schimbă parola", "Change password");
 
     // -------------------------------------------------------------- apply
 

@@ -25,7 +25,7 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
     private readonly IxbeVio.Core.IxbeVioPayload _payload;
     private readonly DomainSignIn _account;
     private ApplyStage _stage;
-    private ApplyResult _result;
+    private ApplyResult? _result;
 
     public ApplyScreen(MainWindow window, InspectedPackage package,
         IxbeVio.Core.IxbeVioPayload payload, DomainSignIn account)

@@ -17,6 +17,7 @@ namespace IxbeVio.Package.Screens;
 /// <summary>
 /// The automatic checks that run before the package page.
 /// </summary>
+/// <remarks>Blocking preflight checks with visible progress. Reruns automatically, retryable.</remarks>
 internal partial class CheckScreen : UserControl, IScreen
 {
     private readonly MainWindow _window;
@@ -55,6 +56,7 @@ internal partial class CheckScreen : UserControl, IScreen
         RecoveryText.Foreground = Brush(recovered == true ? "TextMain" : "Warn");
 
         // Before any result exists only the fixed texts above are refreshed.
+        // still checking (or retrying): fresh rows come later
         if (_result is null)
             return;
 
@@ -128,7 +130,7 @@ internal partial class CheckScreen : UserControl, IScreen
         if (_blocking is null)
             _window.Services.Log.Write(JoinStep.PreflightPassed);
         else
-            _window.Services.Log.Write(JoinStep.PreflightBlocked, code: ErrorCodes.Display(_blocking.Value));
+            _window.Services.Log.Write(JoinStep.PreflightFailed, errorCode: ErrorCodes.Display(_blocking.Value));
 
         ContinueButton.IsEnabled = _blocking is null;
         RetryButton.Visibility = _blocking is null ? Visibility.Collapsed : Visibility.Visible;
@@ -137,6 +139,7 @@ internal partial class CheckScreen : UserControl, IScreen
             ContinueButton.Focus();
     }
 
+    // Resource keys, resolved in the merged theme palette by FindResource.
     private Brush Brush(string key) => (Brush)FindResource(key);
 
     private async void OnRetryClick(object sender, RoutedEventArgs e) => await RunChecksAsync();

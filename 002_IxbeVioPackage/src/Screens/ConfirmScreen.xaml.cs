@@ -15,6 +15,7 @@ namespace IxbeVio.Package.Screens;
 /// <summary>
 /// The confirmation before the join; nothing changes on the workstation
 /// until it is given.
+/// The one mandatory confirmation before any system change.
 /// </summary>
 /// <remarks>
 /// The confirmation is also where the domain account and its password are
