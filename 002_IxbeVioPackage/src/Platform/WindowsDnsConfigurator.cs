@@ -118,22 +118,32 @@ internal sealed class WindowsDnsConfigurator : IDnsConfigurator
 
     private static void RunNetsh(params string[] arguments)
     {
-        var startInfo = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "netsh.exe"))
+        var exitCode = RunHidden("netsh.exe", NetshTimeout, arguments);
+        if (exitCode != 0) throw new InvalidOperationException($"netsh exit code {exitCode}.");
+    }
+
+    /// <summary>
+    /// Runs a System32 tool with no window and returns its exit code. A tool still running after
+    /// <paramref name="timeout"/> is ended and reported as a <see cref="TimeoutException"/>.
+    /// </summary>
+    internal static int RunHidden(string tool, TimeSpan timeout, params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, tool))
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true
         };
         foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
 
-        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("netsh did not start.");
+        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException($"{tool} did not start.");
         _ = process.StandardOutput.ReadToEndAsync();
         _ = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(NetshTimeout))
+        if (!process.WaitForExit(timeout))
         {
             process.Kill(true);
-            throw new TimeoutException("netsh timed out.");
+            throw new TimeoutException($"{tool} timed out.");
         }
-        if (process.ExitCode != 0) throw new InvalidOperationException($"netsh exit code {process.ExitCode}.");
+        return process.ExitCode;
     }
 
     /// <summary>
