@@ -18,9 +18,9 @@ internal sealed class WindowsDomainAccountVerifier : IDomainAccountVerifier
     private const int ErrorPasswordMustChange = 1907;
 
     /// <summary>Answers that mean the controller was not reached, not that the account is wrong:
-    /// bad net path or name, unexpected network error, name deleted, timeout, no network, network
-    /// or host unreachable, no logon servers, no such domain, RPC server unavailable.</summary>
-    private static readonly int[] NoAnswer = [53, 59, 64, 67, 121, 1222, 1231, 1232, 1311, 1355, 1722];
+    /// bad net path or name, unexpected network error, name deleted, timeout, no net or bad path, no
+    /// network, network or host unreachable, no logon servers, no such domain, RPC server unavailable.</summary>
+    private static readonly int[] NoAnswer = [53, 59, 64, 67, 121, 1203, 1222, 1231, 1232, 1311, 1355, 1722];
 
     public AccountCheckResult Verify(string domain, DomainSignIn account)
     {

@@ -2,9 +2,11 @@
  * Joins the computer to the domain with the user's own account, for a package without a djoin
  * blob. It gives the computer the payload's name (SetComputerNameEx, in force after the restart)
  * and calls NetJoinDomain to join and create the computer account under that new name, signed in
- * as NETBIOS\user. The password leaves its SecureString only in an unmanaged buffer that is zeroed
- * and freed after the call.
+ * as NETBIOS\user; when the join fails after a rename, the computer's former DNS host name is set
+ * back, so nothing is left pending for the restart. The password leaves its SecureString only in
+ * an unmanaged buffer that is zeroed and freed after the call.
  */
+using System.Net;
 using System.Runtime.InteropServices;
 using IxbeVio.Package.Logic;
 
@@ -21,8 +23,10 @@ internal sealed class WindowsOnlineJoiner : IOnlineJoiner
     public int Join(string domain, string? netbiosDomain, string computerName, DomainSignIn account)
     {
         var options = NetSetupJoinDomain | NetSetupAccountCreate;
+        string? formerName = null;
         if (!string.Equals(Environment.MachineName, computerName, StringComparison.OrdinalIgnoreCase))
         {
+            formerName = Dns.GetHostName();
             if (!SetComputerNameEx(ComputerNamePhysicalDnsHostname, computerName))
                 return Marshal.GetLastWin32Error();
             options |= NetSetupJoinWithNewName;
@@ -31,7 +35,9 @@ internal sealed class WindowsOnlineJoiner : IOnlineJoiner
         var password = Marshal.SecureStringToGlobalAllocUnicode(account.Password);
         try
         {
-            return NetJoinDomain(null, domain, null, (netbiosDomain ?? domain) + @"\" + account.UserName, password, options);
+            var status = NetJoinDomain(null, domain, null, (netbiosDomain ?? domain) + @"\" + account.UserName, password, options);
+            if (status != 0 && formerName != null) SetComputerNameEx(ComputerNamePhysicalDnsHostname, formerName);
+            return status;
         }
         finally
         {
