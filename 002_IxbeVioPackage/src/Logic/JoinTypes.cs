@@ -471,7 +471,8 @@ public sealed class JoinWorkflow
     /// <summary>
     /// Restores DNS and clears the pending file. If the restore throws, the file stays so
     /// RecoverInterruptedRun can try again at the next start. The log gets DnsRestored, then
-    /// JoinFailed, plus a DnsRestoreFailed line when restoring failed.
+    /// JoinFailed; when restoring failed, JoinFailed is followed by a DnsRestored line with the
+    /// DnsRestoreFailed code.
     /// </summary>
     private ApplyResult Fail(ClientError error, DnsSnapshot snapshot, Guid packageId, IProgress<ApplyStage>? progress)
     {
@@ -491,7 +492,7 @@ public sealed class JoinWorkflow
         }
 
         _log.Write(JoinStep.JoinFailed, packageId, ErrorCodes.Display(error));
-        if (!restored) _log.Write(JoinStep.JoinFailed, packageId, ErrorCodes.Display(ClientError.DnsRestoreFailed));
+        if (!restored) _log.Write(JoinStep.DnsRestored, packageId, ErrorCodes.Display(ClientError.DnsRestoreFailed));
 
         return new ApplyResult(false, error, restored);
     }

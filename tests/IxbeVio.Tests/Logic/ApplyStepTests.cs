@@ -90,7 +90,7 @@ public sealed class ApplyStepTests : IDisposable
 
         Assert.Equal(new ApplyResult(false, ClientError.DomainControllerNotFound, DnsRestored: false), result);
         Assert.True(_rig.Backup.HasPending);
-        Assert.Contains("JoinFailed TD-135", _rig.LogLines().Last());
+        Assert.Contains("DnsRestored TD-135", _rig.LogLines().Last());
 
         Assert.False(_rig.Workflow.RecoverInterruptedRun());
         _rig.Dns.FailRestore = false;
