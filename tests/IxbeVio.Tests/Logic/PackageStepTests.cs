@@ -128,7 +128,7 @@ public sealed class ShippedKeyTests
         while (!File.Exists(Path.Combine(root, "IxbeVio.slnx"))) root = Path.GetDirectoryName(root)!;
         using var signing = System.Security.Cryptography.ECDsa.Create();
         signing.ImportFromPem(File.ReadAllText(Path.Combine(root, "stubs", "dev-signing-key.pem")));
-        using var trusted = TrustedKey.FromBase64(File.ReadAllText(Path.Combine(root, "002_IxbeVioPackage", "TrustedSigningKey.b64")));
+        using var trusted = TrustedKey.FromBase64(File.ReadAllText(Path.Combine(root, "IxbeVio.Package", "TrustedSigningKey.b64")));
 
         using var payload = Rig.Payload([1]);
         var made = IxbeVioPackageWriter.Create(payload, signing, new IxbeVioPackageOptions { Pbkdf2Iterations = KeyDerivation.MinIterations });
