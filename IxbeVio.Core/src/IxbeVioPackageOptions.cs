@@ -1,7 +1,7 @@
 namespace IxbeVio.Core;
 
 /// <summary>
-/// Caller-chosen creation parameters (spec §4).
+/// Caller-chosen creation parameters.
 /// Packaging tunables. Everything has defaults and bounds, so callers can pass none.
 /// </summary>
 public sealed class IxbeVioPackageOptions
@@ -26,8 +26,7 @@ public sealed class IxbeVioPackageOptions
     public int Pbkdf2Iterations { get; init; } = KeyDerivation.DefaultIterations;
 
     /// <summary>
-    /// Package without an unlock code (spec: режим QR-пакета без кода
-    /// подключения). The key is derived from fixed key material,
+    /// Package without an unlock code. The key is derived from fixed key material,
     /// so reading needs no code; such a package must carry no djoin blob.
     /// </summary>
     public bool WithoutUnlockCode { get; init; }

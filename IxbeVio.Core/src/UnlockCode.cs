@@ -10,7 +10,7 @@ using System.Security.Cryptography;
 namespace IxbeVio.Core;
 
 /// <summary>
-/// Unlock codes: 12 characters of an unambiguous alphabet (spec §16).
+/// Unlock codes: 12 characters of an unambiguous alphabet.
 /// The alphabet omits I, O, 0, 1 to avoid misreading.
 /// A code is <i>displayed</i> in groups of four (<see cref="UnlockCode.GroupSize"/>),
 /// but input accepts either that or a bare 12-character string;
@@ -112,7 +112,7 @@ public static class UnlockCode
 
     /// <summary>
     /// Formats a normalized code with a dash every <see cref="GroupSize"/>
-    /// characters (spec §16: XXXX-XXXX-XXXX). Used for <i>display</i>.
+    /// characters (XXXX-XXXX-XXXX). Used for <i>display</i>.
     /// Inserts hyphens between groups of <see cref="GroupSize"/>; no separator at either end.
     /// </summary>
     internal static string Format(string normalized)

@@ -24,7 +24,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        // The language is chosen before anything else is shown: BLO.
+        // The language is chosen before anything else is shown.
         var texts = new Texts(Texts.DefaultFor(System.Globalization.CultureInfo.CurrentUICulture));
 
         // The Global prefix makes the mutex visible across all sessions on the machine, so a copy
@@ -33,7 +33,7 @@ public partial class App : Application
         _singleInstance = new Mutex(true, MutexName, out var first);
         if (!first)
         {
-            // A second copy says that one is already running and ends. BLO.
+            // A second copy says that one is already running and ends.
             _singleInstance.Dispose();
             // Nulled so that OnExit, which Shutdown still triggers, does not release a mutex this
             // copy never owned.

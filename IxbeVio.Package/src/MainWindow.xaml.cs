@@ -16,7 +16,7 @@ using IxbeVio.Package.Screens;
 namespace IxbeVio.Package;
 
 /// <summary>
-/// The clients single window: a steps bar above a screen that swaps its content (Decided). BLO.
+/// The clients single window: a steps bar above a screen that swaps its content.
 /// </summary>
 internal partial class MainWindow : Window
 {
@@ -45,7 +45,7 @@ internal partial class MainWindow : Window
 
     internal void ShowConfirm(InspectedPackage package, IxbeVioPayload payload)
     {
-        // The open payload is disposed when the window closes. BLO.
+        // The open payload is disposed when the window closes.
         _openPayload = payload;
         Show(3, new ConfirmScreen(this, package, payload));
     }
@@ -90,15 +90,15 @@ internal partial class MainWindow : Window
     /// </summary>
     private void OnLanguageClick(object sender, RoutedEventArgs e)
     {
-        // One switch, everywhere: the open screen is told again. BLO.
+        // One switch, everywhere: the open screen is told again.
         _texts = new Texts(_texts.Language == UiLanguage.Romanian ? UiLanguage.English : UiLanguage.Romanian);
-        // About text is composed in C#, not bound; reopening it re-reads _texts. BLO.
+        // About text is composed in C#, not bound; reopening it re-reads _texts.
         ApplyTexts();
     }
 
     private void OnAboutClick(object sender, RoutedEventArgs e)
     {
-        // The check that matters is seeing the real key, not reading a label. BLO.
+        // The check that matters is seeing the real key, not reading a label.
         var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "?";
         // ToString(3) gives major.minor.build, for example 1.4.2, and "?" is shown when the
         // assembly has no version.

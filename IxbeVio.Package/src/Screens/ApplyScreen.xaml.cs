@@ -16,7 +16,7 @@ namespace IxbeVio.Package.Screens;
 
 /// <summary>
 /// Step four: the package is applied, the result is shown with one error code, and the restart is
-/// asked for — the machine never restarts on its own (Decided). BLO.
+/// asked for — the machine never restarts on its own.
 /// </summary>
 internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScreen
 {
@@ -59,7 +59,7 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
         {
             ResultText.Text = texts.ApplySucceeded;
             ResultText.Foreground = Brush("Ok");
-            // A success may still carry a warning, shown with its code. BLO.
+            // A success may still carry a warning, shown with its code.
             DetailText.Text = _result.Error.HasValue ? texts.Message(_result.Error.Value) : string.Empty;
             DetailText.Foreground = Brush("Warn");
             DetailText.Visibility = _result.Error.HasValue ? Visibility.Visible : Visibility.Collapsed;
@@ -135,7 +135,7 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
                 progress,
                 account,
                 // Runs on the worker thread inside the workflow: the dialog opens on the
-                // UI thread and waits there. BLO.
+                // UI thread and waits there.
                 () => Dispatcher.Invoke(() =>
                 {
                     var dialog = new NewPasswordDialog(texts) { Owner = _window };
@@ -154,7 +154,7 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
         }
         finally
         {
-            // The package and the passwords are never left behind. BLO.
+            // The package and the passwords are never left behind.
             _payload.Dispose();
             _account.Dispose();
             // Clearing IsBusy here lets the window close again, even after an exception.
@@ -165,13 +165,13 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
         // On failure the bar stays at the stage where the run stopped.
         Progress.Value = result.Succeeded ? Progress.Maximum : Progress.Value;
         ApplyTexts(_window.Texts);
-        // Keyboard focus goes to the button that fits the result. BLO.
+        // Keyboard focus goes to the button that fits the result.
         (result.Succeeded ? (UIElement)RestartButton : CloseButton).Focus();
     }
 
     /// <summary>
     /// Asks the machine to restart; the machine never restarts on its own — this button is the
-    /// person's answer to the question asked at the success step (Decided). BLO.
+    /// person's answer to the question asked at the success step.
     /// </summary>
     private void OnRestartClick(object sender, RoutedEventArgs e)
     {
@@ -187,7 +187,7 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
         catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
         {
             // We could not ask the machine to restart. The person may do it by hand, and the
-            // window closes either way; the applied package stays applied. BLO.
+            // window closes either way; the applied package stays applied.
         }
         _window.Close();
     }
