@@ -89,8 +89,7 @@ internal static class PayloadSerializer
         {
             // The length byte doubles as the address family: 4 bytes is IPv4, 16 is IPv6.
             int family = Take(data, ref pos, 1)[0];
-            bool valid = family is 4 or 16;
-            if (!valid)
+            if (family is not (4 or 16))
             {
                 throw Invalid();
             }

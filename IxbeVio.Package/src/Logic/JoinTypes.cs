@@ -172,7 +172,7 @@ public sealed class JoinWorkflow
                 return Fail(failure.Value, original, packageId, progress);
             _log.Write(JoinStep.DomainControllerFound, packageId, null);
 
-            string? verifiedDomain = null;
+            // netbiosDomain stays null when no account was given, which only an offline package allows.
             if (account != null)
             {
                 progress?.Report(ApplyStage.VerifyingAccount);
@@ -187,19 +187,18 @@ public sealed class JoinWorkflow
                     // The guard limits the password change to online joins; with a djoin blob,
                     // MustChangePassword falls through to the case below.
                     case AccountCheckStatus.MustChangePassword when !payload.HasDjoinBlob:
+                        // Takes the NetBIOS name from the verification repeated after the change.
                         ClientError? changeFailure = ChangePasswordFirst(
-                            payload.Domain, account, newPasswordPrompt, packageId, out string? changedDomain);
+                            payload.Domain, account, newPasswordPrompt, packageId, out netbiosDomain);
                         if (changeFailure is { } changeError)
                             return Fail(changeError, original, packageId, progress);
-                        // Takes the NetBIOS name from the verification repeated after the change.
-                        verifiedDomain = changedDomain;
                         break;
 
                     // An offline join does not sign in as the user, so a password
                     // that is due for a change does not stand in its way.
                     case AccountCheckStatus.Valid:
                     case AccountCheckStatus.MustChangePassword:
-                        verifiedDomain = check.NetbiosDomain;
+                        netbiosDomain = check.NetbiosDomain;
                         _log.Write(JoinStep.AccountVerified, packageId, null);
                         break;
 
@@ -216,8 +215,6 @@ public sealed class JoinWorkflow
                         return Fail(ClientError.AccountRejected, original, packageId, progress);
                 }
             }
-            // Stays null when no account was given, which only an offline package allows.
-            netbiosDomain = verifiedDomain;
 
             progress?.Report(ApplyStage.ApplyingPackage);
             ClientError? joinFailure = payload.HasDjoinBlob

@@ -20,8 +20,7 @@ internal static class SelfSignature
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return SelfSignatureState.Unknown;
         try
         {
-            var result = Verify(path);
-            return result switch
+            return Verify(path) switch
             {
                 0 => SelfSignatureState.Valid,
                 TrustENoSignature or TrustESubjectFormUnknown or TrustEProviderUnknown

@@ -40,8 +40,7 @@ internal sealed class WindowsDnsConfigurator : IDnsConfigurator
         var interfaces = new List<InterfaceDns>();
         foreach (var nic in ActiveInterfaces())
         {
-            var index = InterfaceIndex(nic);
-            if (index is not { } interfaceIndex) continue;
+            if (InterfaceIndex(nic) is not { } interfaceIndex) continue;
 
             interfaces.Add(new InterfaceDns(nic.Id, interfaceIndex,
                 ReadStatic(Ipv4Interfaces, nic.Id),
@@ -74,8 +73,8 @@ internal sealed class WindowsDnsConfigurator : IDnsConfigurator
         {
             foreach (var (family, root, servers) in new[]
             {
-                ("ipv4", Ipv4Interfaces, (IReadOnlyList<string>)nic.Ipv4Static),
-                ("ipv6", Ipv6Interfaces, (IReadOnlyList<string>)nic.Ipv6Static)
+                ("ipv4", Ipv4Interfaces, nic.Ipv4Static),
+                ("ipv6", Ipv6Interfaces, nic.Ipv6Static)
             })
             {
                 try

@@ -166,7 +166,7 @@ internal partial class ApplyScreen : System.Windows.Controls.UserControl, IScree
         Progress.Value = result.Succeeded ? Progress.Maximum : Progress.Value;
         ApplyTexts(_window.Texts);
         // Keyboard focus goes to the button that fits the result.
-        (result.Succeeded ? (UIElement)RestartButton : CloseButton).Focus();
+        (result.Succeeded ? RestartButton : CloseButton).Focus();
     }
 
     /// <summary>
