@@ -80,7 +80,7 @@ internal static class PayloadSerializer
         string domain = Encoding.ASCII.GetString(Take(data, ref pos, Take(data, ref pos, 1)[0]));
 
         int dnsCount = Take(data, ref pos, 1)[0];
-        if (dnsCount is < 1 or > 4)
+        if (dnsCount is < 1 or > PayloadValidation.MaxDnsServers)
         {
             throw Invalid();
         }
