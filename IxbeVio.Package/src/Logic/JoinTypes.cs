@@ -241,7 +241,7 @@ public sealed class JoinWorkflow
         // log), never a rollback and never a hidden "joined, package not used" state.
         // Holds the first post-join problem; ??= below keeps the earliest, and the result still
         // reports success.
-        ClientError? markFailure = null;
+        ClientError? warning = null;
         try
         {
             _used.MarkUsed(packageId);
@@ -249,7 +249,7 @@ public sealed class JoinWorkflow
         }
         catch (ClientErrorException mark)
         {
-            markFailure = mark.Error;
+            warning = mark.Error;
             _log.Write(JoinStep.PackageMarkedUsed, packageId, mark.DisplayCode);
         }
 
@@ -262,7 +262,7 @@ public sealed class JoinWorkflow
             }
             catch (Exception)
             {
-                markFailure ??= ClientError.LogonUserNotSet;
+                warning ??= ClientError.LogonUserNotSet;
                 _log.Write(JoinStep.LogonUserSet, packageId, ErrorCodes.Display(ClientError.LogonUserNotSet));
             }
 
@@ -275,14 +275,14 @@ public sealed class JoinWorkflow
             }
             catch (Exception)
             {
-                markFailure ??= ClientError.LocalAccountNotHidden;
+                warning ??= ClientError.LocalAccountNotHidden;
                 _log.Write(JoinStep.LocalAccountHidden, packageId, ErrorCodes.Display(ClientError.LocalAccountNotHidden));
             }
         }
 
         _log.Write(JoinStep.JoinSucceeded, packageId, null);
         // DnsRestored is false because on success the domain DNS is deliberately left in place.
-        return new ApplyResult(true, markFailure, false);
+        return new ApplyResult(true, warning, false);
     }
 
     /// <summary>Puts back the DNS a previous run saved but never cleared.

@@ -149,5 +149,5 @@ internal partial class CheckScreen : UserControl, IScreen
     private void OnContinueClick(object sender, RoutedEventArgs e) => _window.ShowPackage();
 }
 
-/// <summary>One line of the check list on screen 2.</summary>
+/// <summary>One line of the check list on the check screen.</summary>
 internal sealed record CheckRow(string Mark, Brush MarkBrush, string Name);
